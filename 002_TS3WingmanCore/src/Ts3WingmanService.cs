@@ -146,11 +146,11 @@ public sealed class Ts3WingmanService
                         CallIndex: callIndex,
                         TotalCalls: callIndex,
                         Direction: dir,
-                        WindowStartUtc: windowStart,
-                        WindowEndUtc: windowEnd,
+                        SliceFromUtc: windowStart,
+                        SliceToUtc: windowEnd,
                         Url: url,
-                        RecordsInCall: newRows.Count,
-                        TotalRecordsInRun: all.Count,
+                        PageRows: newRows.Count,
+                        TotalRows: all.Count,
                         UsedCache: usedCache,
                         TokensUsed: tokensUsed,
                         TokensRemaining: tokensRemaining));
@@ -229,17 +229,17 @@ public sealed class Ts3WingmanService
             o.Direction,
             o.FromUtc,
             o.ToUtc,
-            onProgress: msg =>
+            statusCallback: msg =>
             {
                 progress?.Report(new Fr24Progress(
                     CallIndex: 1,
                     TotalCalls: 1,
                     Direction: o.Direction,
-                    WindowStartUtc: o.FromUtc,
-                    WindowEndUtc: o.ToUtc,
+                    SliceFromUtc: o.FromUtc,
+                    SliceToUtc: o.ToUtc,
                     Url: o.ServerUrl + "/api/flights",
-                    RecordsInCall: 0,
-                    TotalRecordsInRun: 0,
+                    PageRows: 0,
+                    TotalRows: 0,
                     UsedCache: false,
                     TokensUsed: null,
                     TokensRemaining: null,
@@ -253,11 +253,11 @@ public sealed class Ts3WingmanService
             CallIndex: 1,
             TotalCalls: 1,
             Direction: o.Direction,
-            WindowStartUtc: o.FromUtc,
-            WindowEndUtc: o.ToUtc,
+            SliceFromUtc: o.FromUtc,
+            SliceToUtc: o.ToUtc,
             Url: o.ServerUrl + "/api/flights",
-            RecordsInCall: all.Count,
-            TotalRecordsInRun: all.Count,
+            PageRows: all.Count,
+            TotalRows: all.Count,
             UsedCache: result.FromCache));
 
         // ── Write CSV + TS3 packages (same as FR24 direct path) ───────

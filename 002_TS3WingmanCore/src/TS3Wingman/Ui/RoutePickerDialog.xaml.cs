@@ -1,9 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using Avalonia.Animation;
-using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Media;
 
 namespace TS3Wingman.Ui;
 
