@@ -1046,7 +1046,7 @@ public sealed class Ts3WingmanService
     }
 
     /// <summary>Convert an ICAO callsign (3-letter ICAO + flight number) to spoken ICAO phonetic alphabet.</summary>
-    private static string IcaoPhonetic(string callsign)
+    internal static string IcaoPhonetic(string callsign)
     {
         var words = new List<string>(callsign.Length);
         var upper = callsign.ToUpperInvariant();
@@ -1108,10 +1108,12 @@ public sealed class Ts3WingmanService
             $"COMPATIBLE: {pathAirplanes}\n";
     }
 
+    internal const string ScheduleCsvHeader = "operator(color),airline (callsign),flight number,airplane type,from  (ICAO),to (ICAO),approach time,departure time,approach altitude override (feet),special,registration\n";
+
     private static string BuildScheduleCsv(IEnumerable<Fr24FlightRow> flights, TimeZoneInfo tz, bool isGa, TerminalGateAssigner? gateAssigner = null, string airport = "", string? ndAirplanesDir = null, DateTimeOffset windowFrom = default, DateTimeOffset windowTo = default, HashSet<string>? validAirports = null, PackManifest? packManifest = null)
     {
         var sb = new StringBuilder();
-        sb.Append("operator(color),airline (callsign),flight number,airplane type,from  (ICAO),to (ICAO),approach time,departure time,approach altitude override (feet),special,registration\n");
+        sb.Append(ScheduleCsvHeader);
 
         // Track seen operator+flight number so the same pair is never emitted twice.
         var seenSched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -1245,10 +1247,12 @@ public sealed class Ts3WingmanService
         return sb.ToString();
     }
 
+    internal const string GaCsvHeader = "callsign,callsign say,airplane type,from (ICAO),to (ICAO),arrive time,departure time,approach altitude override (feet),school (stop and go),School ( touch and go),School (low approach),color,special\n";
+
     private static string BuildGaCsv(IEnumerable<Fr24FlightRow> flights, TimeZoneInfo tz, TerminalGateAssigner? gateAssigner = null, string airport = "")
     {
         var sb = new StringBuilder();
-        sb.Append("callsign,callsign say,airplane type,from (ICAO),to (ICAO),arrive time,departure time,approach altitude override (feet),school (stop and go),School ( touch and go),School (low approach),color,special\n");
+        sb.Append(GaCsvHeader);
 
         // GA times are spaced at least 90 s apart in sorted order, and a clash pushes later events
         // back. Example: landings at 10:00:00 and 10:00:30 become 10:00:00 and 10:01:30.
@@ -1383,7 +1387,7 @@ public sealed class Ts3WingmanService
         return type;
     }
 
-    private static string BuildAirlinesCsv(IEnumerable<string> operatorCodes)
+    internal static string BuildAirlinesCsv(IEnumerable<string> operatorCodes)
     {
         var sb = new StringBuilder();
         sb.Append("Airline,Callsign,Name,Country code\n");
@@ -1433,7 +1437,7 @@ public sealed class Ts3WingmanService
     /// Build airports.csv from the given airport ICAOs, preferring server data and falling
     /// back to the embedded database. Airports without coordinates are left out.
     /// </summary>
-    private static string BuildAirportsCsv(IEnumerable<string> icaoCodes, IReadOnlyDictionary<string, AirportDto>? serverAirports = null)
+    internal static string BuildAirportsCsv(IEnumerable<string> icaoCodes, IReadOnlyDictionary<string, AirportDto>? serverAirports = null)
     {
         var sb = new StringBuilder();
         sb.Append("\"ICAO\",\"Name\",\"Latitude\",\"Longitude\",\"IATA\",\"GMT\",\"Country code\"\n");

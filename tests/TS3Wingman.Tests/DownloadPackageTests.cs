@@ -4,13 +4,6 @@ namespace TS3Wingman.Tests;
 
 public class DownloadPackageTests
 {
-    static DownloadPackageTests()
-    {
-        AirportDatabase.AddOverride("CYYZ", new("Toronto Pearson", "43.6777", "-79.6248", "YYZ", "-5", "CA"));
-        AirportDatabase.AddOverride("KJFK", new("John F Kennedy", "40.6398", "-73.7789", "JFK", "-5", "US"));
-        AirportDatabase.AddOverride("EGLL", new("London Heathrow", "51.4706", "-0.4619", "LHR", "0", "GB"));
-    }
-
     internal static Fr24FlightRow Row(string dir, string flight, string op, string type, string reg,
         string from, string to, DateTimeOffset time) =>
         new(dir, flight + reg, flight, flight, op, op, type, reg, from, to, null,

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using TS3Wingman.Core;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -17,6 +18,10 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(AppData);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        // The airports the tests route through, as MainWindow registers them from the server.
+        AirportDatabase.AddOverride("CYYZ", new("Toronto Pearson", "43.6777", "-79.6248", "YYZ", "-5", "CA"));
+        AirportDatabase.AddOverride("KJFK", new("John F Kennedy", "40.6398", "-73.7789", "JFK", "-5", "US"));
+        AirportDatabase.AddOverride("EGLL", new("London Heathrow", "51.4706", "-0.4619", "LHR", "0", "GB"));
     }
 
     public static string NewTempDir()
