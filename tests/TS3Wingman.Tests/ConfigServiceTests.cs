@@ -32,7 +32,7 @@ public class ConfigServiceTests
     [Fact]
     public void Missing_file_gives_defaults_without_licence()
     {
-        File.Delete(SettingsFile);
+        if (File.Exists(SettingsFile)) File.Delete(SettingsFile);
         var config = new ConfigService().LoadOrCreateDefault();
         Assert.Null(config.LicenseKey);
         Assert.Equal("NyergesDesign", config.AircraftPack);
