@@ -592,10 +592,11 @@ public partial class AdminWindow : Window
 
     private void NewUser_Click(object sender, RoutedEventArgs e)
     {
-        _isNew    = true;
         _selected = null;
         UsersGrid.SelectedItem = null;
         ClearEditForm();
+        // Set after ClearEditForm, which resets it.
+        _isNew    = true;
         EditKey.IsReadOnly = false;
         EditKey.Text       = "";
         EditKey.Focus();
@@ -610,8 +611,8 @@ public partial class AdminWindow : Window
         var displayName = EditDisplayName.Text.Trim();
         var password   = EditPassword.Password;
         var tierItem   = EditTier.SelectedItem as ComboBoxItem;
-        // With no tier selected, "free" is sent.
-        var tier       = tierItem?.Content?.ToString() ?? "free";
+        // With no tier selected, "registered user" is sent.
+        var tier       = tierItem?.Content?.ToString() ?? "registered user";
         // An empty or non-numeric entry gives null, and the total-downloads field is then sent as
         // null.
         int? downloads = int.TryParse(EditDownloads.Text.Trim(), out var d) ? d : null;
@@ -734,7 +735,7 @@ public partial class AdminWindow : Window
         EditPassword.Password   = "";
         EditKey.Text            = "";
         EditKey.IsReadOnly      = true;
-        // Index 0 is the "free" item in the XAML list.
+        // Index 0 is the "registered user" item in the XAML list.
         EditTier.SelectedIndex  = 0;
         EditDownloads.Text      = "";
     }

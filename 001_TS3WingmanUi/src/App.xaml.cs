@@ -23,6 +23,9 @@ public partial class App : Application
         _instanceMutex = new System.Threading.Mutex(true, "TS3Wingman_SingleInstance", out var createdNew);
         if (!createdNew)
         {
+            // Not owned here, so OnExit must not release it.
+            _instanceMutex.Dispose();
+            _instanceMutex = null;
             MessageBox.Show("TS3Wingman is already running.", "Already Running",
                 MessageBoxButton.OK, MessageBoxImage.Information);
             Shutdown();
@@ -59,6 +62,7 @@ public partial class App : Application
                 var setup = new FirstRunWindow(Config.Username, Config.GamePath, Config.ServerUrl);
                 if (setup.ShowDialog() != true) { Shutdown(); return; }
                 Config.GamePath = setup.GamePath;
+                Config.AircraftPack = setup.AircraftPack;
                 ConfigService.Save(Config);
             }
 

@@ -774,14 +774,14 @@ public partial class MainWindow : Window
             App.ConfigService.Save(App.Config);
 
             var options = new Fr24DownloadOptions(
-                AnchorIcao: canonicalAirport,
+                Airport: canonicalAirport,
                 Direction: direction,
                 FromUtc: fromUtc,
                 ToUtc: toUtc,
                 OutDir: outDir,
-                CacheDir: downloadDir,
-                CacheName: "",
-                MaxCalls: 1000,
+                TempDir: downloadDir,
+                Token: "",
+                Limit: 1000,
                 TimeZoneId: timeZoneId,
                 ServerUrl: App.Config.ServerUrl,
                 LicenseKey: App.Config.LicenseKey,
@@ -973,7 +973,7 @@ public partial class MainWindow : Window
     private void ThemeToggle_Click(object sender, RoutedEventArgs e)
     {
         bool nowDark = !App.Config.DarkMode;
-        App.ApplyTheme(nowDark, persist: true);
+        App.ApplyTheme(nowDark, saveConfig: true);
         UpdateThemeButtonIcon();
     }
 
