@@ -4,7 +4,7 @@
 // line {"cmd":...,"value":"<payload JSON as a string>"} each, from a scenario file:
 // {"status":{...}, "roads":[...], "frames":[{"planes":[...], "strips":[...]}, ...]}.
 // Each STRIPS request moves on to the next frame; the last frame then stays.
-// Start: dotnet run --project stubs/Game -- scenario.json
+// Start: dotnet run --project stubs/Game -- stubs/Game/scenario.json
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
