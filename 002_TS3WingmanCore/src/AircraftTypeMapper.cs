@@ -150,7 +150,7 @@ public static class AircraftTypeMapper
 
     private static readonly HashSet<string> CargoAircraftTypes = new(StringComparer.OrdinalIgnoreCase)
     {
-        "B74F", "B74S", "B74Y", "B748", "B77F", "B76F", "B75F", "B72F", "B73F",
+        "B74F", "B74S", "B74Y", "B77F", "B76F", "B75F", "B72F", "B73F",
         "D10F", "M11F", "A30F", "A31F", "AT4F", "AT7F", "E12F", "C20F", "B78F", "A32F", "B76Y"
     };
 

@@ -232,7 +232,6 @@ public static class AirlineDatabase
             ["AZV"]  = new("AZUR AIR", "Azur Air", "UKR"),
             ["AZW"]  = new("AIR ZIMBABWE", "Air Zimbabwe", "ZWE"),
             ["AZY"]  = new("AZTEC WORLD", "Aztec Airways", "USA"),
-            ["Airline"]  = new("Callsign", "Name", "Country code"),
             ["BAB"]  = new("BAHRAIN AIR", "Bahrain Air", "BHR"),
             ["BAV"]  = new("BAMBOO", "Bamboo Airways", "VNM"),
             ["BAW"]  = new("SPEED BIRD", "British Airways", "GBR"),

@@ -50,7 +50,8 @@ public class FlightScoreTracker
     // Guards against double-counting: callsigns already handled this session (persisted to JSONL).
     private readonly HashSet<string> _handledThisSession = new(StringComparer.OrdinalIgnoreCase);
 
-    // Callsigns that were already past the scoring point when first seen on the map.
+    // Callsigns that were already past the scoring point when first seen on the map, or that
+    // were scored before a session reset.
     // These are skipped for both arrival and departure detection.
     private readonly HashSet<string> _preExisting = new(StringComparer.OrdinalIgnoreCase);
 
@@ -115,10 +116,13 @@ public class FlightScoreTracker
             // Only the session list and the double-count guard are reset; the all-time counters
             // and files on disk keep every recorded flight.
             _sessionResetPending = false;
+            // Planes already scored are past the scoring point, so one still parked at its gate
+            // or at state 16 is not recorded again; the mark drops once it leaves the map.
+            _preExisting.UnionWith(_handledThisSession);
             _handledThisSession.Clear();
             _handled.Clear();
             // NOTE: do NOT clear _preExisting here — it records which planes were
-            // already past the scoring point when first seen.
+            // already past the scoring point.
             try { File.AppendAllText(traceFile, $"{DateTime.Now:HH:mm:ss.fff}  RESET-CONSUMED (session counters only)\n"); } catch { }
         }
 
@@ -273,6 +277,10 @@ public class FlightScoreTracker
                     Record(name, GetTyp(name), isArrival: true);
             }
         }
+        // Planes that left while disconnected are dropped unscored, as their pre-existing marks
+        // are dropped below.
+        else
+            _taxiingIn.RemoveWhere(name => !planeMap.ContainsKey(name));
 
         // Planes that left the map while awaiting the takeoff handoff are reported as failed departures.
         foreach (var name in _depTakeoffFreq.Keys.Where(n => !planeMap.ContainsKey(n)).ToList())

@@ -72,7 +72,8 @@ internal static class RegistrationGenerator
         ["PAK"] = (new[] { "AP-" }, "LLL"),                 // AP-ABC
         ["IDN"] = (new[] { "PK-" }, "LLL"),                 // PK-ABC
         ["PHL"] = (new[] { "RP-C" }, "LLL"),                // RP-CABC
-        ["UAE"] = (new[] { "A6-" }, "LLL"),                 // A6-ABC
+        ["ARE"] = (new[] { "A6-" }, "LLL"),                 // A6-ABC
+        ["UAE"] = (new[] { "A6-" }, "LLL"),                 // A6-ABC, as some airline entries spell it
         ["QAT"] = (new[] { "A7-" }, "LLL"),                 // A7-ABC
         ["SAU"] = (new[] { "HZ-" }, "LLL"),                 // HZ-ABC
         ["KWT"] = (new[] { "9K-" }, "LLL"),                 // 9K-ABC

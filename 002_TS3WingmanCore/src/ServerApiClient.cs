@@ -197,7 +197,8 @@ public sealed class ServerApiClient : IDisposable
             // The poll body must be a JSON object with a string "status". A missing property or
             // non-object root throws, and that is not caught here, so it reaches the caller of
             // FetchFlightsAsync.
-            var status = JsonDocument.Parse(body).RootElement.GetProperty("status").GetString();
+            using var statusDoc = JsonDocument.Parse(body);
+            var status = statusDoc.RootElement.GetProperty("status").GetString();
 
             // Any status other than "running", "failed" or "complete" falls through to another
             // round, the same as "running". Only cancellation, a failed request or an exception

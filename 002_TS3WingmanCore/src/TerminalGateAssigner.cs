@@ -78,10 +78,12 @@ public class TerminalGateAssigner
                 if (gates.Count == 0) continue;
 
                 // Three catch-all flavours: generic, Cargo, and GA
-                bool isCatchAllGaTerminal = terminal.Contains("Catch all (GA)", StringComparison.OrdinalIgnoreCase);
+                bool isCatchAllGaTerminal = terminal.Contains("Catch all (GA)", StringComparison.OrdinalIgnoreCase)
+                    || terminal.Contains("Catch all(GA)", StringComparison.OrdinalIgnoreCase);
                 // The GA and Cargo checks must come before the generic one, since "Catch all (GA)"
                 // also contains "Catch all".
-                bool isCatchAllCargoTerminal = terminal.Contains("Catch all (Cargo)", StringComparison.OrdinalIgnoreCase);
+                bool isCatchAllCargoTerminal = terminal.Contains("Catch all (Cargo)", StringComparison.OrdinalIgnoreCase)
+                    || terminal.Contains("Catch all(Cargo)", StringComparison.OrdinalIgnoreCase);
                 // The generic test already matches the GA and Cargo labels; the extra terms only
                 // keep the meaning explicit.
                 bool isCatchAllTerminal = terminal.Contains("Catch all", StringComparison.OrdinalIgnoreCase) 
@@ -242,9 +244,10 @@ public class TerminalGateAssigner
                     || terminal.Contains("Catch all(Cargo)", StringComparison.OrdinalIgnoreCase);
                 bool isGaCatchAll = terminal.Contains("Catch all (GA)", StringComparison.OrdinalIgnoreCase)
                     || terminal.Contains("Catch all(GA)", StringComparison.OrdinalIgnoreCase);
-                // Only a blank terminal counts as a pure catch-all here; a plain "Catch all" label
-                // falls through to the named-terminal branch and is rewritten.
-                bool isPureCatchAll = string.IsNullOrWhiteSpace(terminal);
+                // A blank terminal or a plain "Catch all" label is a pure catch-all, kept so that
+                // operators missing from the lists still get its gates.
+                bool isPureCatchAll = string.IsNullOrWhiteSpace(terminal)
+                    || (!isCargoCatchAll && terminal.Contains("Catch all", StringComparison.OrdinalIgnoreCase));
 
                 // Leave pure catch-all and GA catch-all lines exactly as they are
                 if (isPureCatchAll || isGaCatchAll)

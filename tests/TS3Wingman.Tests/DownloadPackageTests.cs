@@ -27,6 +27,8 @@ public class DownloadPackageTests
             Row("inbound", "AC123", "ACA", "A320", "C-FABC", "KJFK", "CYYZ", day.AddHours(14).AddMinutes(10)),
             Row("outbound", "BA92", "BAW", "B77W", "G-STBA", "CYYZ", "EGLL", day.AddHours(15).AddMinutes(30)),
             Row("inbound", "FX1402", "FDX", "B77F", "N851FD", "KJFK", "CYYZ", day.AddHours(14).AddMinutes(40)),
+            // A passenger 747-8 stays one; only a cargo flight turns it into the freighter.
+            Row("inbound", "LH470", "DLH", "B748", "D-ABYA", "KJFK", "CYYZ", day.AddHours(14).AddMinutes(50)),
             // Lands after the window and is left out.
             Row("inbound", "AC999", "ACA", "A321", "C-FXYZ", "KJFK", "CYYZ", day.AddHours(20)),
         };
@@ -39,6 +41,7 @@ public class DownloadPackageTests
         {
             "ACA,ACA,123,A320,KJFK,CYYZ,09:10,,,,C-FABC",
             "FDX,FDX,1402,B77F,KJFK,CYYZ,09:40,,,cargo,N851FD",
+            "DLH,DLH,470,B748,KJFK,CYYZ,09:50,,,,D-ABYA",
             "BAW,BAW,92,B77W,CYYZ,EGLL,,10:30,,,G-STBA",
         }, schedule.Skip(1));
         Assert.Equal(new[]
@@ -46,6 +49,7 @@ public class DownloadPackageTests
             "Airline,Callsign,Name,Country code",
             "ACA,AIR CANADA,Air Canada,CAN",
             "BAW,SPEED BIRD,British Airways,GBR",
+            "DLH,LUFTHANSA,Lufthansa German Airlines,DEU",
             "FDX,FEDEX,FEDERAL EXPRESS,USA",
         }, File.ReadAllLines(Path.Combine(outDir, "airlines.csv")));
         var airports = File.ReadAllLines(Path.Combine(outDir, "airports.csv"));

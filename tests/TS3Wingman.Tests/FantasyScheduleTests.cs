@@ -94,6 +94,20 @@ public class FantasyScheduleTests
     }
 
     [Fact]
+    public void Terminals_keep_the_cargo_pool_and_the_catch_all_fallback()
+    {
+        // As the fantasy job reads the airport's terminals.csv: gate counts, then the package's copy.
+        var path = Path.Combine(TestEnvironment.NewTempDir(), "terminals.csv");
+        File.WriteAllLines(path, new[] { "Number,Airlines,Gates", "1,\"*ACA\",\"A1,A2\"", "2,\"Catch all\",\"B1,B2\"", "3,\"Catch all(Cargo)\",\"C1\"" });
+        var assigner = TerminalGateAssigner.Load(path);
+        Assert.Equal((4, 1), (assigner.CommercialGateCount, assigner.CargoStandCount));
+        Assert.Equal("C1", assigner.AssignGate("UPS", AircraftTypeMapper.FlightCategory.Cargo));
+
+        Assert.Equal(new[] { "Number,Airlines,Gates", "1,\"ACA,BAW\",\"A1,A2\"", "2,\"Catch all\",\"B1,B2\"", "3,\"UPS\",\"C1\"" },
+            TerminalGateAssigner.MakeCatchAllTerminals(path, ["ACA", "BAW"], ["UPS"]).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    [Fact]
     public void A_window_without_source_flights_gives_null()
     {
         Assert.Null(FantasyScheduleGenerator.GenerateCsv(Source, "CYYZ", 20, 21, 100, 100, false, 0, "", Fleet, null, 0));

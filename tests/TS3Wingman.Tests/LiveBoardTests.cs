@@ -19,11 +19,13 @@ public class LiveBoardTests
         tracker.FlightHandled += handled.Add;
         tracker.DepartureFailed += failed.Add;
         var snapshots = 0;
+        Ts3Snapshot? last = null;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         using var client = new Ts3TelemetryClient();
         client.SnapshotReceived += snap =>
         {
             tracker.ProcessSnapshot(snap, isConnected: true);
+            last = snap;
             // The scenario's three frames, then its last frame once more.
             if (++snapshots == 4) cts.Cancel();
         };
@@ -36,6 +38,11 @@ public class LiveBoardTests
         Assert.Equal((2, 1, 1), (tracker.TotalHandled, tracker.TotalArrivals, tracker.TotalDepartures));
         // DLH470 had landed before the board first saw it.
         Assert.True(tracker.IsPreExisting("DLH470"));
+
+        // A session reset while ACA101 still stands at its gate does not score it again.
+        tracker.RequestSessionReset();
+        tracker.ProcessSnapshot(last!, isConnected: true);
+        Assert.Equal(2, handled.Count);
 
         var scores = Path.Combine(TestEnvironment.AppData, "TS3Wingman", "scores", DateTime.Today.ToString("yyyy-MM-dd") + ".jsonl");
         var lines = File.ReadAllLines(scores).Select(l => JsonSerializer.Deserialize<HandledFlight>(l)!);
