@@ -162,6 +162,10 @@ public static class AirlineLogoService
             if (body.Length < 100) // reject HTML/error pages
                 return new ServerFetchResult(false, null);
 
+            // Decoded first: a body that is no image throws here, before it or its ETag is saved,
+            // and the disk copy stays usable.
+            var bitmap = LoadFromBytes(body);
+
             // The ETag is stored only after this write succeeds, so a failed write leaves the
             // previous ETag paired with the previous file.
             await File.WriteAllBytesAsync(savePath, body);
@@ -171,7 +175,7 @@ public static class AirlineLogoService
             if (newEtag is not null)
                 lock (_etagLock) { _etags[etagKey] = newEtag; SaveEtags(); }
 
-            return new ServerFetchResult(true, LoadFromBytes(body));
+            return new ServerFetchResult(true, bitmap);
         }
         catch
         {
@@ -185,8 +189,8 @@ public static class AirlineLogoService
         {
             // If the file is missing or unreadable, the current dictionary stays as it is.
             if (File.Exists(ETagPath))
-                _etags = JsonSerializer.Deserialize<Dictionary<string, string>>(
-                    File.ReadAllText(ETagPath)) ?? new(StringComparer.OrdinalIgnoreCase);
+                _etags = new(JsonSerializer.Deserialize<Dictionary<string, string>>(
+                    File.ReadAllText(ETagPath)) ?? new(), StringComparer.OrdinalIgnoreCase);
         }
         catch { }
     }

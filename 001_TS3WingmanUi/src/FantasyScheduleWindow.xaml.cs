@@ -173,7 +173,9 @@ namespace TS3Wingman.Ui
             string compatibility = "NyergesDesign";
             var airportInstallRoot = Path.Combine(App.Config.GamePath, "Airports", icao);
             // Only the first JSON file found is read, and a read failure keeps the default.
-            var airportConfig = Directory.GetFiles(airportInstallRoot, "*.json", SearchOption.TopDirectoryOnly).FirstOrDefault();
+            var airportConfig = Directory.Exists(airportInstallRoot)
+                ? Directory.GetFiles(airportInstallRoot, "*.json", SearchOption.TopDirectoryOnly).FirstOrDefault()
+                : null;
             if (airportConfig != null)
             {
                 try

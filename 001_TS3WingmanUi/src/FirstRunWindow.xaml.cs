@@ -233,7 +233,8 @@ public partial class FirstRunWindow : Window
                                       ?? System.Windows.Media.Brushes.Gray;
         CheckUpdateButton.IsEnabled = false;
 
-        var tempSetup = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "TS3Wingman-Setup.exe");
+        // A new folder for each download, so no file placed at a known temp path is run.
+        var tempSetup = System.IO.Path.Combine(System.IO.Directory.CreateTempSubdirectory("TS3Wingman-").FullName, "TS3Wingman-Setup.exe");
         try
         {
             using var http = new System.Net.Http.HttpClient();

@@ -63,6 +63,8 @@ public partial class ForgotPasswordWindow : Window
         ResetButton.IsEnabled = false;
         RequestButton.IsEnabled = false;
         await System.Threading.Tasks.Task.Delay(2000);
+        // Closing the window during the pause has already ended the dialog.
+        if (!IsVisible) return;
         DialogResult = true;
         Close();
     }

@@ -491,7 +491,10 @@ public partial class MainWindow : Window
         string airportDir = Path.Combine(App.Config.GamePath, "Airports", icao);
         // The first top-level JSON file found is the only one read. Read or parse failures keep
         // the NyergesDesign default.
-        string? jsonPath = Directory.GetFiles(airportDir, "*.json", SearchOption.TopDirectoryOnly).FirstOrDefault();
+        // A free airport that is not installed has no folder yet; the package write creates it.
+        string? jsonPath = Directory.Exists(airportDir)
+            ? Directory.GetFiles(airportDir, "*.json", SearchOption.TopDirectoryOnly).FirstOrDefault()
+            : null;
         if (jsonPath is not null)
         {
             try

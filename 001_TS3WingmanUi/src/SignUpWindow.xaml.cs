@@ -22,7 +22,8 @@ public partial class SignUpWindow : Window
     {
         // Enter is handled per box (IsDefault is False), so the display-name and email boxes do
         // not submit.
-        if (e.Key == System.Windows.Input.Key.Enter)
+        // A disabled button means a request is still pending, so Enter starts no second one.
+        if (e.Key == System.Windows.Input.Key.Enter && SignUpButton.IsEnabled)
             _ = DoSignUpAsync();
     }
 
