@@ -28,7 +28,9 @@ public partial class ForgotPasswordWindow : Window
             ResetButton.Visibility = Visibility.Visible;
             SetStatus("If that username has a registered email address, a reset code has been sent. Check your inbox.", false);
         }
-        catch (InvalidOperationException ex)
+        // A refusal comes as InvalidOperationException, an unreachable server as another error;
+        // either is shown, since an exception left in this async void handler ends the program.
+        catch (Exception ex)
         {
             SetStatus(ex.Message, true);
             RequestButton.IsEnabled = true;
