@@ -151,8 +151,6 @@ public class FlightScoreTracker
         // Planes seen for the first time (absent from the previous snapshot) that are already
         // landed, parked at their gate, or at HOLD but not ready for departure are marked
         // pre-existing and never scored.
-        string traceFileBoot = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
-            "TS3Wingman", "tracker-trace.log");
         foreach (var plane in planeMap.Values)
         {
             // Only planes absent from the previous snapshot are checked, so pre-existing marking
@@ -168,7 +166,7 @@ public class FlightScoreTracker
             bool alreadyHandled = plane.State == 16
                                || (IsAtAssignedGate(plane, snap.Roads) && plane.Speed < 1f)
                                || (plane.State == 7 && !isPreDeparture);
-            try { File.AppendAllText(traceFileBoot, $"{DateTime.Now:HH:mm:ss.fff}  CHECK   {plane.Name,-10} state={plane.State} altFt={altFt:0} spd={plane.Speed:0} alreadyHandled={alreadyHandled}\n"); } catch { }
+            try { File.AppendAllText(traceFile, $"{DateTime.Now:HH:mm:ss.fff}  CHECK   {plane.Name,-10} state={plane.State} altFt={altFt:0} spd={plane.Speed:0} alreadyHandled={alreadyHandled}\n"); } catch { }
             if (alreadyHandled) _preExisting.Add(plane.Name);
         }
 
@@ -180,11 +178,11 @@ public class FlightScoreTracker
             // this same snapshot.
             if (_preExisting.Remove(strip.Name))
             {
-                try { File.AppendAllText(traceFileBoot, $"{DateTime.Now:HH:mm:ss.fff}  UNLATCH {strip.Name,-10} departure strip appeared\n"); } catch { }
+                try { File.AppendAllText(traceFile, $"{DateTime.Now:HH:mm:ss.fff}  UNLATCH {strip.Name,-10} departure strip appeared\n"); } catch { }
             }
         }
 
-        try { File.AppendAllText(traceFileBoot, $"{DateTime.Now:HH:mm:ss.fff}  PREEXIST count now = {_preExisting.Count}\n"); } catch { }
+        try { File.AppendAllText(traceFile, $"{DateTime.Now:HH:mm:ss.fff}  PREEXIST count now = {_preExisting.Count}\n"); } catch { }
 
         // Update AC type cache for all planes that have a strip.
         foreach (var s in snap.Strips)
@@ -221,8 +219,8 @@ public class FlightScoreTracker
                 // tracked.
                 if (!string.IsNullOrEmpty(cur) && !cur.Equals(tracked, StringComparison.OrdinalIgnoreCase) && curAltFt <= 10000f)
                 {
-                    _acTypeCache.TryGetValue(plane.Name, out var typ0);
-                    Record(plane.Name, typ0 ?? "", isArrival: false);
+                    _acTypeCache.TryGetValue(plane.Name, out var acType);
+                    Record(plane.Name, acType ?? "", isArrival: false);
                     _depTakeoffFreq.Remove(plane.Name);
                 }
                 else if (curAltFt > 10000f)

@@ -38,17 +38,17 @@ public static class LocalFleetScanner
         // Dedup by Airline|Registration: the first row wins.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Each folder directly under the airports root is treated as one airport.
-        foreach (string feelingDir in Directory.EnumerateDirectories(airports))
+        foreach (string airportDir in Directory.EnumerateDirectories(airports))
         {
-            string feelingsDb = Path.Combine(feelingDir, "databases");
-            if (!Directory.Exists(feelingsDb)) continue;
-            foreach (string namespaceDir in Directory.EnumerateDirectories(feelingsDb))
+            string databasesDir = Path.Combine(airportDir, "databases");
+            if (!Directory.Exists(databasesDir)) continue;
+            foreach (string clientDir in Directory.EnumerateDirectories(databasesDir))
             {
                 // Skip fantasy client folders.
-                string ns = Path.GetFileName(namespaceDir);
+                string client = Path.GetFileName(clientDir);
                 // Folder names containing "_fantasy_" are skipped entirely.
-                if (ns.Contains("_fantasy_", StringComparison.OrdinalIgnoreCase)) continue;
-                string schedule = Path.Combine(namespaceDir, "schedule.csv");
+                if (client.Contains("_fantasy_", StringComparison.OrdinalIgnoreCase)) continue;
+                string schedule = Path.Combine(clientDir, "schedule.csv");
                 if (!File.Exists(schedule)) continue;
                 try
                 {
@@ -65,16 +65,16 @@ public static class LocalFleetScanner
                         string airline   = cols[0].Trim();
                         string typeName  = cols[3].Trim();
                         string rowLivery = cols[9].Trim();
-                        string owner     = cols[10].Trim();
-                        if (string.IsNullOrEmpty(airline) || string.IsNullOrEmpty(typeName) || string.IsNullOrEmpty(owner)) continue;
+                        string registration = cols[10].Trim();
+                        if (string.IsNullOrEmpty(airline) || string.IsNullOrEmpty(typeName) || string.IsNullOrEmpty(registration)) continue;
 
-                        string key = airline + "|" + owner;
+                        string key = airline + "|" + registration;
                         // The same registration under two airline codes gives two entries; across
                         // airports only the first row seen is kept.
                         if (!seen.Add(key)) continue;
 
                         if (string.IsNullOrEmpty(rowLivery))
-                            rowLivery = SpecialLiveryMap.GetLivery(owner) ?? "";
+                            rowLivery = SpecialLiveryMap.GetLivery(registration) ?? "";
 
                         bool isCargo = AircraftTypeMapper.IsCargoEntry(typeName, airline);
                         if (!result.TryGetValue(airline, out var list))
@@ -83,7 +83,7 @@ public static class LocalFleetScanner
                             result[airline] = list;
                         }
                         list.Add(new FleetEntry(
-                            Registration: owner,
+                            Registration: registration,
                             AircraftType: typeName,
                             AirlineCode:  airline,
                             LiveryCode:   rowLivery,

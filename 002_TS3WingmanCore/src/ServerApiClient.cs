@@ -37,7 +37,7 @@ public sealed class ServerApiClient : IDisposable
         // covers each single request, not the whole job poll, which has no overall limit.
         _http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd
-            ("TS3Wingman/" + "1.0.2".Split(' ')[0]);
+            ("TS3Wingman/" + AppVersion.Current.Split(' ')[0]);
     }
 
     // ── Auth ──────────────────────────────────────

@@ -86,10 +86,8 @@ public sealed class Ts3WingmanService
             var callIndex = 0;
             foreach (var dir in directions)
             {
-                var pageStart = o.FromUtc.ToUniversalTime();
-                var pageEnd = o.ToUtc.ToUniversalTime();
-                var windowStart = pageStart;
-                var windowEnd = pageEnd;
+                var windowStart = o.FromUtc.ToUniversalTime();
+                var windowEnd = o.ToUtc.ToUniversalTime();
 
                 while (windowStart < windowEnd)
                 {
@@ -669,13 +667,11 @@ public sealed class Ts3WingmanService
         if (existingPackage != null)
         {
             var pkgContent = await File.ReadAllTextAsync(existingPackage, ct);
-            var m2 = System.Text.RegularExpressions.Regex.Match(pkgContent, @"""path_airplanes""\s*:\s*""([^""]+)""");
-            if (m2.Success)
-                pathAirplanes = m2.Groups[1].Value;
+            var pathMatch = System.Text.RegularExpressions.Regex.Match(pkgContent, @"""path_airplanes""\s*:\s*""([^""]+)""");
+            if (pathMatch.Success)
+                pathAirplanes = pathMatch.Groups[1].Value;
         }
         AircraftTypeMapper.SetAircraftPack(pathAirplanes);
-
-        var pkgDir = outDir;
 
         // Load persisted blocklist (all known blocked types) and apply it.
         var blocklist = Ts3CrashDetector.LoadBlocklist();
@@ -772,19 +768,19 @@ public sealed class Ts3WingmanService
         // Write package.txt, schedule.csv, ga.csv (header only), airlines.csv, airports.csv
         var utf8NoBom = new UTF8Encoding(false);
 
-        await File.WriteAllTextAsync(Path.Combine(pkgDir, "package.txt"),
+        await File.WriteAllTextAsync(Path.Combine(outDir, "package.txt"),
             BuildPackageTxt(airport, localDate, pathAirplanes), utf8NoBom, ct);
-        await File.WriteAllTextAsync(Path.Combine(pkgDir, "schedule.csv"),
+        await File.WriteAllTextAsync(Path.Combine(outDir, "schedule.csv"),
             BuildScheduleCsv(commercial.Concat(cargo), tz, isGa: false, gateAssigner, airport, ndAirplanesDir, windowFrom, windowTo, validAirports, packManifest), utf8NoBom, ct);
-        await File.WriteAllTextAsync(Path.Combine(pkgDir, "ga.csv"),
-            "callsign,callsign say,airplane type,from (ICAO),to (ICAO),arrive time,departure time,approach altitude override (feet),school (stop and go),School ( touch and go),School (low approach),color,special\n", utf8NoBom, ct);
-        await File.WriteAllTextAsync(Path.Combine(pkgDir, "airlines.csv"),
+        await File.WriteAllTextAsync(Path.Combine(outDir, "ga.csv"),
+            GaCsvHeader, utf8NoBom, ct);
+        await File.WriteAllTextAsync(Path.Combine(outDir, "airlines.csv"),
             BuildAirlinesCsv(airlineSet.Keys), utf8NoBom, ct);
-        await File.WriteAllTextAsync(Path.Combine(pkgDir, "airports.csv"),
+        await File.WriteAllTextAsync(Path.Combine(outDir, "airports.csv"),
             BuildAirportsCsv(airportSet, serverAirports), utf8NoBom, ct);
 
         // Copy freq.csv. Skip the local copy when source and destination are the same file.
-        var dest = Path.Combine(pkgDir, "freq.csv");
+        var dest = Path.Combine(outDir, "freq.csv");
 
         // Source 1: server (multi-pack aware)
         string? freqContent = packFileProvider != null ? await packFileProvider("freq.csv") : null;
@@ -813,10 +809,10 @@ public sealed class Ts3WingmanService
         }
 
         // Copy terminals.csv and add any operators from this download that it lacks.
-        dest = Path.Combine(pkgDir, "terminals.csv");
+        dest = Path.Combine(outDir, "terminals.csv");
 
         // Source 1: server (multi-pack aware)
-        freqContent = packFileProvider != null ? await packFileProvider("terminals.csv") : null;
+        string? terminalsContent = packFileProvider != null ? await packFileProvider("terminals.csv") : null;
 
         // All scheduled operators plus the donor operators their liveries need.
         var allOps = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -835,7 +831,7 @@ public sealed class Ts3WingmanService
         }
 
         // Source 2: local DBs/NyergesDesign/ or default/
-        if (freqContent == null)
+        if (terminalsContent == null)
         {
             var terminalsRuntime = Path.Combine(dbsDir, "NyergesDesign", "terminals.csv");
             var terminalsDefault = Path.Combine(dbsDir, "default", "terminals.csv");
@@ -851,7 +847,6 @@ public sealed class Ts3WingmanService
             }
             else if (File.Exists(terminalsDefault))
             {
-                var allCargo = cargo.ToList();
                 // The cargo operator set is built and passed in, but BuildTerminalsCsv writes only
                 // the commercial set into rows.
                 var terminalContent = BuildTerminalsCsv(
@@ -859,7 +854,7 @@ public sealed class Ts3WingmanService
                     commercial.Select(ResolveOperator)
                         .Where(op => !string.IsNullOrWhiteSpace(op))
                         .Distinct(StringComparer.OrdinalIgnoreCase).ToHashSet(StringComparer.OrdinalIgnoreCase),
-                    allCargo.Select(ResolveOperator)
+                    cargo.Select(ResolveOperator)
                         .Where(op => !string.IsNullOrWhiteSpace(op))
                         .Distinct(StringComparer.OrdinalIgnoreCase).ToHashSet(StringComparer.OrdinalIgnoreCase));
                 await File.WriteAllTextAsync(dest, terminalContent, utf8NoBom, ct);
@@ -868,7 +863,7 @@ public sealed class Ts3WingmanService
         else
         {
             // Use server-provided terminals — still patch orphans
-            var fixedContent = PatchOrphanAirlines(freqContent, allOps);
+            var fixedContent = PatchOrphanAirlines(terminalsContent, allOps);
             await File.WriteAllTextAsync(dest, fixedContent, utf8NoBom, ct);
         }
     }
@@ -907,7 +902,7 @@ public sealed class Ts3WingmanService
         if (orphans.Count == 0) return content;
 
         // Find the row with the most callsigns (catch-all rows excluded)
-        int catchAllIdx = -1;
+        int targetIdx = -1;
         int maxCallsigns = 0;
         for (int i = 1; i < lines.Count; i++)
         {
@@ -926,16 +921,16 @@ public sealed class Ts3WingmanService
                     if (cnt > maxCallsigns)
                     {
                         maxCallsigns = cnt;
-                        catchAllIdx = i;
+                        targetIdx = i;
                     }
                 }
             }
         }
         // Without any eligible row, orphans are left out and the content is returned unchanged.
-        if (catchAllIdx < 0) return content;
+        if (targetIdx < 0) return content;
 
-        var cells2 = SplitCsvRow(lines[catchAllIdx].TrimEnd('\r'));
-        var existing = string.Join(",", cells2[1].Split(',')
+        var targetCells = SplitCsvRow(lines[targetIdx].TrimEnd('\r'));
+        var mergedCallsigns = string.Join(",", targetCells[1].Split(',')
             .Select(s => s.Trim())
             .Concat(orphans)
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -943,12 +938,12 @@ public sealed class Ts3WingmanService
 
         // The split removed the quotes, so the callsign list is requoted, and any later cell that
         // contains a comma is requoted too. Only this one line is rebuilt.
-        cells2[1] = $"\"{existing}\"";
-        for (int i = 2; i < cells2.Count; i++)
-            if (cells2[i].Contains(','))
-                cells2[i] = $"\"{cells2[i]}\"";
+        targetCells[1] = $"\"{mergedCallsigns}\"";
+        for (int i = 2; i < targetCells.Count; i++)
+            if (targetCells[i].Contains(','))
+                targetCells[i] = $"\"{targetCells[i]}\"";
 
-        lines[catchAllIdx] = string.Join(",", cells2);
+        lines[targetIdx] = string.Join(",", targetCells);
         return string.Join("\n", lines);
     }
 
@@ -1162,26 +1157,22 @@ public sealed class Ts3WingmanService
             }
 
             // Skip rows with nothing to identify them
-            var regKey = (f.Reg ?? "").Trim().ToUpperInvariant();
-            if (string.IsNullOrWhiteSpace(op) && string.IsNullOrWhiteSpace(flightNum) && string.IsNullOrWhiteSpace(regKey))
+            var reg = (f.Reg ?? "").Trim().ToUpperInvariant();
+            if (string.IsNullOrWhiteSpace(op) && string.IsNullOrWhiteSpace(flightNum) && string.IsNullOrWhiteSpace(reg))
                 continue;
 
-            var orig0 = (f.OrigIcao ?? "").Trim().ToUpperInvariant();
-            var dest0 = (f.DestIcaoActual ?? f.DestIcao ?? "").Trim().ToUpperInvariant();
+            var orig = (f.OrigIcao ?? "").Trim().ToUpperInvariant();
+            var dest = (f.DestIcaoActual ?? f.DestIcao ?? "").Trim().ToUpperInvariant();
 
             if (!string.IsNullOrWhiteSpace(airport)
-                && !orig0.Equals(airport, StringComparison.OrdinalIgnoreCase)
-                && !dest0.Equals(airport, StringComparison.OrdinalIgnoreCase))
+                && !orig.Equals(airport, StringComparison.OrdinalIgnoreCase)
+                && !dest.Equals(airport, StringComparison.OrdinalIgnoreCase))
                 continue; // flight doesn't touch this airport at all
 
             // Rows without a flight number are dropped, and the first row per operator+number, in
             // event-time order, wins. Example: the same code seen inbound and outbound keeps only
             // the earlier one.
             if (string.IsNullOrWhiteSpace(flightNum) || !seenSched.Add(op + flightNum)) continue;
-
-            var orig = (f.OrigIcao ?? "").Trim().ToUpperInvariant();
-            var dest = (f.DestIcaoActual ?? f.DestIcao ?? "").Trim().ToUpperInvariant();
-            var reg = (f.Reg ?? "").Trim().ToUpperInvariant();
 
             // ── Outbound before its tail arrived ────────────────────────────────
             // Clear the registration of an outbound that departs before the same
