@@ -84,13 +84,13 @@ public partial class AdminWindow : Window
     {
         SetStatus("Scanning server cache for new registrations…");
         using var client = new ServerApiClient(App.Config.ServerUrl, App.Config.LicenseKey ?? "");
-        var (added, existing, files, error) = await client.AdminSeedAircraftAsync();
+        var (added, total, files, error) = await client.AdminSeedAircraftAsync();
         if (error != null)
         {
             SetStatus($"Seed failed: {error}", true);
             return;
         }
-        SetStatus($"Scanned {files} cache files — {added} new registrations added, {existing} total known.");
+        SetStatus($"Scanned {files} cache files — {added} new registrations added, {total} total known.");
     }
 
     private async void GenerateDefaults_Click(object sender, RoutedEventArgs e)

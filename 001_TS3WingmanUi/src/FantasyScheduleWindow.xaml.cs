@@ -107,7 +107,7 @@ namespace TS3Wingman.Ui
             // Picks an installed package folder named {ICAO}_*, skipping this tool's own _fantasy_
             // output so a generated schedule is never fed back in as a source. Descending ordinal
             // order means "EGLL_b" wins over "EGLL_a" when several qualify.
-            string? licensedDb = Directory.Exists(dbsDir)
+            string? installedCsv = Directory.Exists(dbsDir)
                 ? Directory.EnumerateDirectories(dbsDir)
                     .Where(d => Path.GetFileName(d).StartsWith(icao + "_", StringComparison.OrdinalIgnoreCase) &&
                                 !Path.GetFileName(d).Contains("_fantasy_", StringComparison.OrdinalIgnoreCase) &&
@@ -125,7 +125,7 @@ namespace TS3Wingman.Ui
 
             // A cached server CSV with only a header counts as missing, so an empty download is
             // fetched again instead of reused.
-            if (licensedDb == null && (!File.Exists(serverCsvPath) || !HasScheduleRows(serverCsvPath)))
+            if (installedCsv == null && (!File.Exists(serverCsvPath) || !HasScheduleRows(serverCsvPath)))
             {
                 if (!App.Config.IsServerMode)
                 {
@@ -144,8 +144,8 @@ namespace TS3Wingman.Ui
                 }
             }
 
-            var csvPath = licensedDb ?? serverCsvPath;
-            var sourceMode = licensedDb != null ? "installed package" : "server default";
+            var csvPath = installedCsv ?? serverCsvPath;
+            var sourceMode = installedCsv != null ? "installed package" : "server default";
 
             // Scan local fleet data
             SetStatus("Scanning local fleet data…");

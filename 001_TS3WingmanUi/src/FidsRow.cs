@@ -173,7 +173,7 @@ namespace TS3Wingman.Ui
             // Heading: true → magnetic (what the row shows).
             // Charts, runway headings and tower callouts are magnetic, so the HDG
             // column reads correctly against the runway degrees.
-            int hdg = (int)Math.Round((double)Core.MagneticVariation.TrueToMagnetic(plane.HeadingDeg, airportIcao));
+            int hdg = (int)Math.Round(Core.MagneticVariation.TrueToMagnetic(plane.HeadingDeg, airportIcao));
             // Brings a negative or 360+ magnetic result into 0..359, so -3 shows as "357°" and 360
             // shows as "000°".
             hdg = ((hdg % 360) + 360) % 360;
@@ -181,7 +181,7 @@ namespace TS3Wingman.Ui
 
             // Speed: integer knots
             SpdDisplay = plane.Speed > 1f
-                ? $"{(int)Math.Round((double)plane.Speed)}"
+                ? $"{(int)Math.Round(plane.Speed)}"
                 : "";
 
             // Null gate, taxiway, runway and level values become empty strings, so HasLiveDetails

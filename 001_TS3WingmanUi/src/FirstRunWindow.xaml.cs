@@ -22,7 +22,7 @@ public partial class FirstRunWindow : Window
         Loaded += (_, _) =>
         {
             App.SetTitleBarTheme(this, null);
-            UpdateStatusText.Text = "v1.0.2";
+            UpdateStatusText.Text = $"v{AppVersion.Current}";
         };
 
         _serverUrl = serverUrl;
@@ -192,9 +192,9 @@ public partial class FirstRunWindow : Window
             return;
         }
 
-        if (!IsNewerVersion(info.Version, "1.0.2"))
+        if (!IsNewerVersion(info.Version, AppVersion.Current))
         {
-            UpdateStatusText.Text = "v1.0.2 — you're up to date.";
+            UpdateStatusText.Text = $"v{AppVersion.Current} — you're up to date.";
             CheckUpdateButton.IsEnabled = true;
             return;
         }

@@ -123,18 +123,15 @@ public partial class InstrumentsEditorWindow : UserControl
 
         // adirslook.csv
         var adirPath = Path.Combine(dir, "adirslook.csv");
-        var adirRows = LoadKvFile(adirPath);
-        AdirGrid.ItemsSource = adirRows;
+        AdirGrid.ItemsSource = LoadKvFile(adirPath);
 
         // dbrightlook.csv
         var radarPath = Path.Combine(dir, "dbrightlook.csv");
-        var radarRows = LoadKvFile(radarPath);
-        RadarGrid.ItemsSource = radarRows;
+        RadarGrid.ItemsSource = LoadKvFile(radarPath);
 
         // weatherlook.csv
         var weatherPath = Path.Combine(dir, "weatherlook.csv");
-        var weatherRows = LoadKvFile(weatherPath);
-        WeatherGrid.ItemsSource = weatherRows;
+        WeatherGrid.ItemsSource = LoadKvFile(weatherPath);
 
         // striplook.csv — raw text
         var stripPath = Path.Combine(dir, "striplook.csv");

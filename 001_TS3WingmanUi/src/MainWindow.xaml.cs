@@ -94,7 +94,7 @@ public partial class MainWindow : Window
     }
 
     // Version shown in the header and compared against the server's latest release.
-    private const string Version = "1.0.2";
+    private const string Version = AppVersion.Current;
 
     // Keeps only the part before the first space (e.g. "1.2.0 beta" -> "1.2.0").
     internal static string VersionCore(string v) => v.Split(' ')[0];
@@ -212,17 +212,17 @@ public partial class MainWindow : Window
     /// <summary>Staging folder (app-managed temp) and final TM3 schedule folder, both keyed to the same package id.</summary>
     private (string? downloadDir, string? outDir) GetFolders(string airport, DateTimeOffset fromUtc, DateTimeOffset toUtc, string timeZoneId, string direction)
     {
-        string? base_ = App.Config.GamePath;
+        string? gamePath = App.Config.GamePath;
         // If there is no game path or no airport, both folders are null. The caller treats that as
         // a missing game path.
-        if (string.IsNullOrWhiteSpace(base_) || string.IsNullOrWhiteSpace(airport)) return (null, null);
+        if (string.IsNullOrWhiteSpace(gamePath) || string.IsNullOrWhiteSpace(airport)) return (null, null);
 
         string packageId = BuildPackageId(airport, fromUtc, toUtc, timeZoneId, direction);
         // The cache folder and the game folder share one package id, so the same window and
         // direction always map to the same pair of folders.
         return (
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TS3Wingman", "cache", packageId),
-            Path.Combine(base_, "Airports", airport, "databases", packageId));
+            Path.Combine(gamePath, "Airports", airport, "databases", packageId));
     }
 
     // Fetches name/coordinates/IATA from the server for the installed (and any extra) airports
@@ -827,7 +827,7 @@ public partial class MainWindow : Window
                 if (Directory.Exists(outDir)) Directory.Delete(outDir, recursive: true); // discard the bad output
             }
 
-            var (queried, downloaded, usedPredownloaded, arrivals, departures) =
+            var (normalizedJsonPath, normalizedCsvPath, usedServer, arrivals, departures) =
                 await svc.DownloadAsync(options, progress, _cts!.Token);
 
             // Accumulate session totals

@@ -22,8 +22,7 @@ public partial class ScheduleViewerWindow : UserControl
         InitializeComponent();
         _packageDir = packageDir;
         if (string.IsNullOrEmpty(packageDir)) return;
-        var name = Path.GetFileName(packageDir);
-        PackageLabel.Text = name;
+        PackageLabel.Text = Path.GetFileName(packageDir);
         LoadTab("schedule.csv");
     }
 
@@ -40,7 +39,7 @@ public partial class ScheduleViewerWindow : UserControl
         // Checked fires during InitializeComponent for the radio button preset as checked, before
         // Grid is assigned.
         if (Grid == null) return; // XAML not yet initialized
-        var actual = sender is RadioButton rb
+        var fileName = sender is RadioButton rb
             ? rb == TabSchedule ? "schedule.csv"
             : rb == TabGa ? "ga.csv"
             : rb == TabAirlines ? "airlines.csv"
@@ -50,7 +49,7 @@ public partial class ScheduleViewerWindow : UserControl
         // Clearing the search first means the new tab's rows are not hidden by the previous tab's
         // filter.
         SearchBox.Text = "";
-        LoadTab(actual);
+        LoadTab(fileName);
     }
 
     private void LoadTab(string fileName)

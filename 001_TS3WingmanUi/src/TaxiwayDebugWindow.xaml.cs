@@ -277,11 +277,11 @@ public partial class TaxiwayDebugWindow : Window
     private void UpdateStats()
     {
         int runways = _ts3Roads.Count(r => r.IsRunway);
-        int t = _ts3Roads.Count(r => r.IsTaxiway);
-        int w = _ts3Roads.Count(r => r.Type == 1);
+        int taxiways = _ts3Roads.Count(r => r.IsTaxiway);
+        int terminalRoads = _ts3Roads.Count(r => r.Type == 1);
         int planes = _lastSnapshot?.Airplanes.Count(IsGroundPlane) ?? 0;
         int gates = _gates.Count(g => !g.Name.Contains("Static", StringComparison.OrdinalIgnoreCase));
-        StatsLabel.Text = $"{runways} {t} {w} {planes} {gates}";
+        StatsLabel.Text = $"{runways} {taxiways} {terminalRoads} {planes} {gates}";
     }
 
     private void AddLine(double x1, double y1, double x2, double y2, Brush brush, double thickness)
