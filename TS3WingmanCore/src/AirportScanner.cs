@@ -53,9 +53,9 @@ public static class AirportScanner
             var name = Path.GetFileName(gamePath);
             if (string.Equals(name, "Testing", StringComparison.OrdinalIgnoreCase))
             {
-                var test2 = Path.Combine(gamePath, "Airports");
-                if (Directory.Exists(test2))
-                    return test2;
+                var airportsUnderTesting = Path.Combine(gamePath, "Airports");
+                if (Directory.Exists(airportsUnderTesting))
+                    return airportsUnderTesting;
             }
         }
 
